@@ -1,0 +1,6 @@
+namespace Jalrinix.ProductStructureManatement.Samples;
+
+public class SampleDto
+{
+    public int Value { get; set; }
+}
