@@ -474,7 +474,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
         if (position != 0)
         {
-            if (position > 0)
+            if (position == (int)DropPosition.After)
             {
                 nodes.Insert(nodes.IndexOf(targetTreeNode) + 1, sourceTreeNode);
             }

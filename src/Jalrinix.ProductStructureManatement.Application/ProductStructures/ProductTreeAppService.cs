@@ -65,6 +65,8 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
             var productTree = base.MapToEntity(createInput);
             if (createInput.FromTemplateId != null)
                 productTree.SetFromTemplateId(createInput.FromTemplateId.Value);
+            if (createInput.ProductId != null)
+                productTree.SetProductId(createInput.ProductId.Value);
             return productTree;
         }
 
@@ -839,7 +841,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
             // one past it. For Inside (0) the source is left out of the list and is not
             // renumbered.
             if (position != (int)DropPosition.Inside)
-                list.Insert(list.IndexOf(targetTree) + (position > 0 ? 1 : 0), sourceTree);
+                list.Insert(list.IndexOf(targetTree) + (position == (int)DropPosition.After ? 1 : 0), sourceTree);
 
 
 

@@ -16,8 +16,8 @@ public class ProductStructureManatementEntityFrameworkCoreModule : AbpModule
 {
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
-        var connectionString = context.Services.GetConfiguration().GetConnectionString("Default");
-        context.Services.AddDbContext<ProductStructureManatementDbContext>(options => options.UseSqlite(connectionString));
+        context.Services.AddDbContext<ProductStructureManatementDbContext>((provider, options) =>
+            options.UseSqlite(provider.GetRequiredService<IConfiguration>().GetConnectionString("Default")));
     }
 
     public override void OnApplicationInitialization(ApplicationInitializationContext context)
