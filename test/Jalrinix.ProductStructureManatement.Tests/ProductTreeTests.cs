@@ -59,6 +59,13 @@ public class ProductTreeTests
         Assert.Equal("O,R", Names(await F.GetAsync<ProductTreeDto>(url + "&IsEnabled=true")));
         Assert.Equal("R", Names(await F.GetAsync<ProductTreeDto>(url + "&BusinessType=repair")));
         Assert.Contains("请检查设备", await F.ErrorAsync(403, HttpMethod.Get, $"product-tree/tree?ProductType=Device&DataId={Guid.NewGuid()}"));
+        var model = await F.CreateProductAsync("Bound model", ProductType.DeviceModel, Guid.NewGuid());
+        var node = await F.AddTemplateNodeAsync(model.TreeId, "bound");
+        var boundModel = await NewDeviceAsync();
+        await F.PostAsync("product-template-tree/bind-device-model", new TemplateTreeLinkDeviceModelDto { TreeId = node.Id, DeviceModels = { new() { Id = boundModel.DataId!.Value } } });
+        var deviceId = Guid.NewGuid();
+        await F.PostAsync("products/derive-instance", new DeriveProductDto { ProductId = model.Id, Count = 1, DeviceId = deviceId });
+        Assert.Equal(boundModel.TreeId, (await F.GetAsync<ProductTreeDto>($"product-tree/tree?ProductType=Device&DataId={deviceId}")).Children[0].ChildObjectTree.Id);
     }
 
     [Fact] // 7
