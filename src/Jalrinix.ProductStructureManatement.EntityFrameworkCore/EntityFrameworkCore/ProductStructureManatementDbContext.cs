@@ -21,7 +21,6 @@ public class ProductStructureManatementDbContext : AbpDbContext<ProductStructure
         base.OnModelCreating(builder);
         builder.Entity<ProductTree>(b =>
         {
-            b.HasIndex(x => x.Code);
             b.HasMany(x => x.Children).WithOne(x => x.Parent).HasForeignKey(x => x.ParentId);
             b.HasMany(x => x.OptionalModels).WithOne().HasForeignKey(x => x.TreeId);
             b.HasMany(x => x.LinkedChildren).WithOne().HasForeignKey(x => x.TreeId);
@@ -29,7 +28,6 @@ public class ProductStructureManatementDbContext : AbpDbContext<ProductStructure
         });
         builder.Entity<ProductTemplateTree>(b =>
         {
-            b.HasIndex(x => x.Code);
             b.HasMany(x => x.Children).WithOne(x => x.Parent).HasForeignKey(x => x.ParentId);
             b.HasMany(x => x.OptionalModels).WithOne().HasForeignKey(x => x.TreeId);
             b.HasMany(x => x.LinkedChildren).WithOne().HasForeignKey(x => x.TreeId);
