@@ -70,8 +70,9 @@ public class ProductTemplateTreeTests
         Assert.Equal((MotorModel, "Motor"), (motor.DeviceModelId!.Value, motor.DeviceModelName));
         var product = await NewModelAsync();
         var b = await F.AddTemplateNodeAsync(product.TreeId, "b", 2);
-        await F.AddTemplateNodeAsync(product.TreeId, "a", 1);
+        var a = await F.AddTemplateNodeAsync(product.TreeId, "a", 1);
         await F.PostAsync($"{Api}/bind-device-model", Models(b.Id, MotorModel));
+        await F.PostAsync($"{Api}/bind-device-model", Models(a.Id, Guid.NewGuid()));
         var tree = await F.GetAsync<ProductTemplateTreeDto>($"{Api}/tree?ProductType=DeviceModel&DataId={product.DataId}");
         Assert.Equal(("a", motor.Id), (tree.Children[0].NodeName, tree.Children[1].ChildObjectTree.Id));
         var byType = await F.GetAsync<ProductTemplateTreeDto>($"{Api}/tree-by-product-type?productType=DeviceModel&dataId={product.DataId}&containeExtraChildTree=true");

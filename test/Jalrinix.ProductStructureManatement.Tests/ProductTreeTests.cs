@@ -59,30 +59,33 @@ public class ProductTreeTests
         Assert.Equal("O,R", Names(await F.GetAsync<ProductTreeDto>(url + "&IsEnabled=true")));
         Assert.Equal("R", Names(await F.GetAsync<ProductTreeDto>(url + "&BusinessType=repair")));
         Assert.Contains("请检查设备", await F.ErrorAsync(403, HttpMethod.Get, $"product-tree/tree?ProductType=Device&DataId={Guid.NewGuid()}"));
-        var model = await F.CreateProductAsync("Bound model", ProductType.DeviceModel, Guid.NewGuid());
+        var model = await F.CreateProductAsync("Line template", ProductType.ProductionLineTemplate);
         var node = await F.AddTemplateNodeAsync(model.TreeId, "bound");
-        var boundModel = await NewDeviceAsync();
+        var boundModel = await F.CreateProductAsync("Line", ProductType.ProductionLine, Guid.NewGuid());
         await F.PostAsync("product-template-tree/bind-device-model", new TemplateTreeLinkDeviceModelDto { TreeId = node.Id, DeviceModels = { new() { Id = boundModel.DataId!.Value } } });
+        await F.PostAsync("product-template-tree/link-device-model", new TemplateTreeLinkDeviceModelDto { TreeId = model.TreeId, DeviceModels = { new() { Id = Guid.NewGuid() } } });
         var deviceId = Guid.NewGuid();
         await F.PostAsync("products/derive-instance", new DeriveProductDto { ProductId = model.Id, Count = 1, DeviceId = deviceId });
-        Assert.Equal(boundModel.TreeId, (await F.GetAsync<ProductTreeDto>($"product-tree/tree?ProductType=Device&DataId={deviceId}")).Children[0].ChildObjectTree.Id);
+        var children = (await F.GetAsync<ProductTreeDto>($"product-tree/tree?ProductType=ProductionLine&DataId={deviceId}")).Children;
+        Assert.Equal((boundModel.TreeId, null), (children[0].ChildObjectTree.Id, children[1].ChildObjectTree));
     }
 
     [Fact] // 7
     public async Task Tree_by_product_type_is_sorted_drops_disabled_nodes_and_attaches_device_trees()
     {
-        var product = await NewDeviceAsync();
-        await F.AddNodeAsync(product.TreeId, "b", 2);
+        Task<ProductsDto> Line() => F.CreateProductAsync("L", ProductType.ProductionLine, Guid.NewGuid());
+        var product = await Line();
+        await F.AddNodeAsync(product.TreeId, "b", 3);
         var disabled = await F.AddNodeAsync(product.TreeId, "c", 3);
         await F.AddNodeAsync(product.TreeId, "a", 0);
         await F.PostAsync($"product-tree/disable?treeId={disabled.Id}");
-        var bound = await NewDeviceAsync();
-        await F.PostAsync("product-tree/link-device", Devices(product.TreeId, bound.DataId!.Value));
-        var url = $"product-tree/tree-by-product-type?productType=Device&dataId={product.DataId}&containeExtraChildTree=true";
+        var bound = await Line();
+        await F.PostAsync("product-tree/link-device", Devices(product.TreeId, bound.DataId!.Value, Guid.NewGuid()));
+        var url = $"product-tree/tree-by-product-type?productType=ProductionLine&dataId={product.DataId}&containeExtraChildTree=true";
         var tree = await F.GetAsync<ProductTreeDto>(url);
-        Assert.Equal("a,N,b", string.Join(",", tree.Children.Select(x => x.NodeName)));
-        Assert.Equal(bound.TreeId, tree.Children[1].ChildObjectTree.Id);
-        Assert.Equal(4, (await F.GetAsync<ProductTreeDto>(url + "&isEnabled=true")).Children.Count);
+        Assert.Equal("a,N,N,b", string.Join(",", tree.Children.Select(x => x.NodeName)));
+        Assert.Equal((bound.TreeId, null), (tree.Children[1].ChildObjectTree.Id, tree.Children[2].ChildObjectTree));
+        Assert.Equal(5, (await F.GetAsync<ProductTreeDto>(url + "&isEnabled=true")).Children.Count);
     }
 
     [Fact] // 8
@@ -206,8 +209,10 @@ public class ProductTreeTests
         var b = await NewDeviceAsync();
         var c = await NewDeviceAsync();
         await F.PostAsync("product-tree/link-device", Devices(a.TreeId, b.DataId!.Value));
+        var d = Guid.NewGuid();
         await F.PostAsync("product-tree/link-device", Devices(b.TreeId, c.DataId!.Value));
-        Assert.Equal(new[] { a.DataId, b.DataId, c.DataId }, (await F.GetAsync<List<Guid>>($"product-tree/device-ids?deviceId={a.DataId}")).Select(x => (Guid?)x));
+        await F.PostAsync("product-tree/link-device", Devices(c.TreeId, d));
+        Assert.Equal(new[] { a.DataId, b.DataId, c.DataId, d }, (await F.GetAsync<List<Guid>>($"product-tree/device-ids?deviceId={a.DataId}")).Select(x => (Guid?)x));
     }
 
     [Fact] // 17

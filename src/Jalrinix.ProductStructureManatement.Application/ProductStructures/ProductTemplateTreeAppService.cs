@@ -195,7 +195,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         string? businessType = null,
         List<Guid>? deviceModelIds = null)
     {
-        if (!currentTreeDto.Children.IsNullOrEmpty())
+        if (currentTreeDto != null && !currentTreeDto.Children.IsNullOrEmpty())
         {
             foreach (var childNode in currentTreeDto.Children)
             {
@@ -324,7 +324,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         bool containeExtraChildTree = true,
         bool isEnabled = false)
     {
-        if (!currentTreeDto.Children.IsNullOrEmpty())
+        if (currentTreeDto != null && !currentTreeDto.Children.IsNullOrEmpty())
         {
             foreach (var childNode in currentTreeDto.Children)
             {

@@ -130,7 +130,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
 
         private async Task GetBindModelTreeAssync(ProductType productType, ProductTreeDto currentTreeDto, bool containeExtraChildTree = true, bool isEnabled = false, string businessType = null, List<Guid> deviceModelIds = null)
         {
-            if (!currentTreeDto.Children.IsNullOrEmpty())
+            if (currentTreeDto != null && !currentTreeDto.Children.IsNullOrEmpty())
             {
                 foreach (var childNode in currentTreeDto.Children)
                 {
@@ -244,7 +244,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
 
         private async Task GetChildDeviceTree(ProductType productType, ProductTreeDto currentTreeDto, List<Guid> deviceIds, bool containeExtraChildTree = true, bool isEnabled = false)
         {
-            if (!currentTreeDto.Children.IsNullOrEmpty())
+            if (currentTreeDto != null && !currentTreeDto.Children.IsNullOrEmpty())
             {
                 foreach (var childNode in currentTreeDto.Children)
                 {
@@ -259,7 +259,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
                         var childObjectTree = await GetTreeByProductTypeAsync(productType, childNode.DeviceId.Value, containeExtraChildTree, isEnabled);
                         childNode.ChildObjectTree = childObjectTree;
                         // A tree for a device with no product and a ProductType other than Device
-                        // comes back null. This walk dereferences Children on it.
+                        // comes back null. It stays as ChildObjectTree, and the walk below skips it.
                         await GetChildDeviceTree(productType, childObjectTree, deviceIds, containeExtraChildTree, isEnabled);
                     }
                     if (!childNode.Children.IsNullOrEmpty())
@@ -804,10 +804,13 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
                 return;
             foreach (var item in currentTreeDeviceIds)
             {
-                // Every bound device is expected to have its own Level 1 tree. No visited check
-                // exists here, so each occurrence of a device is added again.
+                // A bound device is listed even when it has no Level 1 tree of its own yet; then
+                // nothing below it is followed. No visited check exists here, so each occurrence
+                // of a device is added again.
                 var firstTree = await _productTreeRepository.FindAsync(x => x.DeviceId == item && x.Level == 1);
-                deviceIds.Add(firstTree.DeviceId.Value);
+                deviceIds.Add(item);
+                if (firstTree == null)
+                    continue;
                 var ids = (await _productTreeRepository.GetListAsync(x => x.Code.StartsWith(firstTree.Code) && x.Level != 1))
 .Where(x => x.DeviceId != null).Select(x => x.DeviceId.Value).ToList();
                 await GetChildrenDeviceIdsAsync(ids, deviceIds);
