@@ -23,6 +23,8 @@ public class ProductTreeTests
     private async Task<ProductsDto> NewDeviceAsync(Guid? deviceId = null) =>
         await F.CreateProductAsync("Device", ProductType.Device, deviceId ?? Guid.NewGuid());
 
+    private Task<ProductsDto> NewLineAsync() => F.CreateProductAsync("Line", ProductType.ProductionLine, Guid.NewGuid());
+
     private Task<ProductTreeDto> GetNodeAsync(Guid id) => F.GetAsync<ProductTreeDto>($"product-tree/{id}");
 
     private static TreeLinkDeviceDto Devices(Guid treeId, params Guid[] ids) =>
@@ -61,7 +63,7 @@ public class ProductTreeTests
         Assert.Contains("请检查设备", await F.ErrorAsync(403, HttpMethod.Get, $"product-tree/tree?ProductType=Device&DataId={Guid.NewGuid()}"));
         var model = await F.CreateProductAsync("Line template", ProductType.ProductionLineTemplate);
         var node = await F.AddTemplateNodeAsync(model.TreeId, "bound");
-        var boundModel = await F.CreateProductAsync("Line", ProductType.ProductionLine, Guid.NewGuid());
+        var boundModel = await NewLineAsync();
         await F.PostAsync("product-template-tree/bind-device-model", new TemplateTreeLinkDeviceModelDto { TreeId = node.Id, DeviceModels = { new() { Id = boundModel.DataId!.Value } } });
         await F.PostAsync("product-template-tree/link-device-model", new TemplateTreeLinkDeviceModelDto { TreeId = model.TreeId, DeviceModels = { new() { Id = Guid.NewGuid() } } });
         var deviceId = Guid.NewGuid();
@@ -73,13 +75,12 @@ public class ProductTreeTests
     [Fact] // 7
     public async Task Tree_by_product_type_is_sorted_drops_disabled_nodes_and_attaches_device_trees()
     {
-        Task<ProductsDto> Line() => F.CreateProductAsync("L", ProductType.ProductionLine, Guid.NewGuid());
-        var product = await Line();
+        var product = await NewLineAsync();
         await F.AddNodeAsync(product.TreeId, "b", 3);
         var disabled = await F.AddNodeAsync(product.TreeId, "c", 3);
         await F.AddNodeAsync(product.TreeId, "a", 0);
         await F.PostAsync($"product-tree/disable?treeId={disabled.Id}");
-        var bound = await Line();
+        var bound = await NewLineAsync();
         await F.PostAsync("product-tree/link-device", Devices(product.TreeId, bound.DataId!.Value, Guid.NewGuid()));
         var url = $"product-tree/tree-by-product-type?productType=ProductionLine&dataId={product.DataId}&containeExtraChildTree=true";
         var tree = await F.GetAsync<ProductTreeDto>(url);
