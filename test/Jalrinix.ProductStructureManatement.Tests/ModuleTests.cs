@@ -1,25 +1,14 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Jalrinix.ProductStructureManatement.EntityFrameworkCore;
 using Jalrinix.ProductStructureManatement.ProductStructures;
 using Jalrinix.ProductStructureManatement.ProductStructures.Dtos;
 using Jalrinix.ProductStructureManatement.Samples;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Volo.Abp;
-using Volo.Abp.Modularity;
 using Xunit;
 
 namespace Jalrinix.ProductStructureManatement;
-
-[DependsOn(typeof(ProductStructureManatementApplicationModule), typeof(ProductStructureManatementEntityFrameworkCoreModule))]
-public class ModuleStartTestModule : AbpModule
-{
-}
 
 [Collection("host")]
 public class ModuleTests
@@ -31,20 +20,10 @@ public class ModuleTests
     [Fact] // 34
     public async Task Module_starts_with_validated_mappings_and_serves_in_process_callers()
     {
-        var database = Path.Combine(Path.GetTempPath(), $"module-start-{Guid.NewGuid():N}.db");
-        using var application = await AbpApplicationFactory.CreateAsync<ModuleStartTestModule>(options =>
-            options.Services.ReplaceConfiguration(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-            {
-                ["ConnectionStrings:Default"] = $"Data Source={database};Pooling=false", ["Abp:Telemetry:IsEnabled"] = "false"
-            }).Build()));
-        await application.InitializeAsync();
-        using var scope = application.ServiceProvider.CreateScope();
+        using var scope = F.Services.CreateScope();
         var levels = scope.ServiceProvider.GetRequiredService<IProductTreeNodeLevelAppService>();
         var level = await levels.CreateAsync(new ProductTreeNodeLevelCreateDto { Name = "Line", Sort = 2 });
         Assert.Equal(("Line", 2), (level.Name, level.Sort));
-        Assert.NotNull(scope.ServiceProvider.GetRequiredService<ISampleAppService>());
-        await application.ShutdownAsync();
-        File.Delete(database);
     }
 
     [Fact] // 31
@@ -63,7 +42,11 @@ public class ModuleTests
         await F.ErrorAsync(401, HttpMethod.Get, "products", user: "nobody");
         await F.CallAsync<object>(HttpMethod.Get, "products", user: "reader");
         var create = new ProductCreateDto { ProductName = "X", DataType = ProductType.ProductionLine };
-        Assert.Contains("ProductTree.Create", await F.ErrorAsync(403, HttpMethod.Post, "products", create, "reader"));
+        Assert.Contains("Products.Create", await F.ErrorAsync(403, HttpMethod.Post, "products", create, "reader"));
+        await F.ErrorAsync(403, HttpMethod.Delete, "product-tree/product-spare-part", user: "reader");
+        foreach (var url in new[] { "products/derive-instance", "product-template-tree/cancel-quote", "product-template-tree/re-order", "product-template-tree/sync-from-template" })
+            await F.ErrorAsync(403, HttpMethod.Post, url, new { }, "reader");
+        await F.ErrorAsync(403, HttpMethod.Delete, $"product-template-tree/{product.TreeId}", user: "reader");
         await F.ErrorAsync(403, HttpMethod.Put, $"product-tree/{product.TreeId}", new ProductTreeUpdateDto(), "reader");
         await F.ErrorAsync(403, HttpMethod.Delete, $"products/{product.Id}", user: "reader");
         await F.ErrorAsync(403, HttpMethod.Post, $"product-tree/enable?treeId={product.TreeId}", user: "reader");

@@ -73,7 +73,8 @@ public class ProductTemplateTreeTests
         var a = await F.AddTemplateNodeAsync(product.TreeId, "a", 1);
         await F.PostAsync($"{Api}/bind-device-model", Models(b.Id, MotorModel));
         await F.PostAsync($"{Api}/bind-device-model", Models(a.Id, Guid.NewGuid()));
-        var tree = await F.GetAsync<ProductTemplateTreeDto>($"{Api}/tree?ProductType=DeviceModel&DataId={product.DataId}");
+        await F.PostAsync($"{Api}/link-device-model", Models(motor.Id, product.DataId!.Value));
+        var tree = await F.GetAsync<ProductTemplateTreeDto>($"{Api}/tree?ProductType=DeviceModel&DataId={product.DataId}&ContaineExtraChildTree=true");
         Assert.Equal(("a", motor.Id), (tree.Children[0].NodeName, tree.Children[1].ChildObjectTree.Id));
         var byType = await F.GetAsync<ProductTemplateTreeDto>($"{Api}/tree-by-product-type?productType=DeviceModel&dataId={product.DataId}&containeExtraChildTree=true");
         Assert.Equal(("a", motor.Id), (byType.Children[0].NodeName, byType.Children[1].ChildObjectTree.Id));

@@ -63,13 +63,15 @@ public class ProductTreeTests
         Assert.Contains("请检查设备", await F.ErrorAsync(403, HttpMethod.Get, $"product-tree/tree?ProductType=Device&DataId={Guid.NewGuid()}"));
         var model = await F.CreateProductAsync("Line template", ProductType.ProductionLineTemplate);
         var node = await F.AddTemplateNodeAsync(model.TreeId, "bound");
-        var boundModel = await NewLineAsync();
-        await F.PostAsync("product-template-tree/bind-device-model", new TemplateTreeLinkDeviceModelDto { TreeId = node.Id, DeviceModels = { new() { Id = boundModel.DataId!.Value } } });
-        await F.PostAsync("product-template-tree/link-device-model", new TemplateTreeLinkDeviceModelDto { TreeId = model.TreeId, DeviceModels = { new() { Id = Guid.NewGuid() } } });
-        var deviceId = Guid.NewGuid();
-        await F.PostAsync("products/derive-instance", new DeriveProductDto { ProductId = model.Id, Count = 1, DeviceId = deviceId });
-        var children = (await F.GetAsync<ProductTreeDto>($"product-tree/tree?ProductType=ProductionLine&DataId={deviceId}")).Children;
-        Assert.Equal((boundModel.TreeId, null), (children[0].ChildObjectTree.Id, children[1].ChildObjectTree));
+        Guid bound = Guid.NewGuid(), deviceId = Guid.NewGuid();
+        await F.PostAsync("product-template-tree/bind-device-model", new TemplateTreeLinkDeviceModelDto { TreeId = node.Id, DeviceModels = { new() { Id = bound } } });
+        await F.PostAsync("product-template-tree/link-device-model", new TemplateTreeLinkDeviceModelDto { TreeId = model.TreeId, DeviceModels = { new() { Id = Guid.NewGuid() }, new() { Id = deviceId } } });
+        foreach (var id in new[] { bound, deviceId })
+            await F.PostAsync("products/derive-instance", new DeriveProductDto { ProductId = model.Id, Count = 1, DeviceId = id });
+        url = $"product-tree/tree?ProductType=ProductionLine&DataId={deviceId}";
+        Assert.Null((await F.GetAsync<ProductTreeDto>(url)).Children[0].ChildObjectTree);
+        var children = (await F.GetAsync<ProductTreeDto>(url + "&ContaineExtraChildTree=true")).Children;
+        Assert.Equal((bound, null), (children[0].ChildObjectTree.DeviceId, children[1].ChildObjectTree));
     }
 
     [Fact] // 7
@@ -82,6 +84,7 @@ public class ProductTreeTests
         await F.PostAsync($"product-tree/disable?treeId={disabled.Id}");
         var bound = await NewLineAsync();
         await F.PostAsync("product-tree/link-device", Devices(product.TreeId, bound.DataId!.Value, Guid.NewGuid()));
+        await F.PostAsync("product-tree/link-device", Devices(bound.TreeId, product.DataId!.Value));
         var url = $"product-tree/tree-by-product-type?productType=ProductionLine&dataId={product.DataId}&containeExtraChildTree=true";
         var tree = await F.GetAsync<ProductTreeDto>(url);
         Assert.Equal("a,N,N,b", string.Join(",", tree.Children.Select(x => x.NodeName)));
@@ -212,7 +215,7 @@ public class ProductTreeTests
         await F.PostAsync("product-tree/link-device", Devices(a.TreeId, b.DataId!.Value));
         var d = Guid.NewGuid();
         await F.PostAsync("product-tree/link-device", Devices(b.TreeId, c.DataId!.Value));
-        await F.PostAsync("product-tree/link-device", Devices(c.TreeId, d));
+        await F.PostAsync("product-tree/link-device", Devices(c.TreeId, d, a.DataId!.Value));
         Assert.Equal(new[] { a.DataId, b.DataId, c.DataId, d }, (await F.GetAsync<List<Guid>>($"product-tree/device-ids?deviceId={a.DataId}")).Select(x => (Guid?)x));
     }
 

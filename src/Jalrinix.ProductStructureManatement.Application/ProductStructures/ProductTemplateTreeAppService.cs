@@ -93,6 +93,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
     [HdAuditLog("模型结构树", "删除")]
     public override async Task DeleteAsync(Guid id)
     {
+        await CheckPolicyAsync(DeletePolicyName);
         var tree = await _productTemplateTreeRepository.GetAsync(id);
         if (tree.QuoteFromTemplateId != null && tree.QuoteFromTemplateName.IsNullOrWhiteSpace())
         {
@@ -176,13 +177,16 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         
         var result = MapToGetOutputDto(node);
 
-        await GetBindModelTreeAssync(
-            input.ProductType,
-            result,
-            input.ContaineExtraChildTree,
-            input.IsEnabled,
-            input.BusinessType,
-            new List<Guid>() { input.DataId });
+        if (input.ContaineExtraChildTree)
+        {
+            await GetBindModelTreeAssync(
+                input.ProductType,
+                result,
+                input.ContaineExtraChildTree,
+                input.IsEnabled,
+                input.BusinessType,
+                new List<Guid>() { input.DataId });
+        }
 
         return result;
     }
@@ -206,7 +210,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
                     {
                         ProductType = productType,
                         DataId = childNode.DeviceModelId.Value,
-                        ContaineExtraChildTree = containeExtraChildTree,
+                        ContaineExtraChildTree = false,
                         IsEnabled = isEnabled,
                         BusinessType = businessType
                     });
@@ -219,7 +223,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
                         containeExtraChildTree,
                         isEnabled,
                         businessType,
-                        deviceModelIds);
+                        new List<Guid>(deviceModelIds) { childNode.DeviceModelId.Value });
                 }
 
                 if (!childNode.Children.IsNullOrEmpty())
@@ -334,7 +338,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
                     var childTree = await GetTreeByProductTypeAsync(
                         productType,
                         childNode.DeviceModelId.Value,
-                        containeExtraChildTree,
+                        false,
                         isEnabled);
 
                     childNode.ChildObjectTree = childTree;
@@ -342,7 +346,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
                     await GetChildDeviceTree(
                         productType,
                         childTree,
-                        deviceModelIds,
+                        new List<Guid>(deviceModelIds) { childNode.DeviceModelId.Value },
                         containeExtraChildTree,
                         isEnabled);
                 }
@@ -452,6 +456,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         await GetDisEnabledParentsAsync(parent, treeNodes);
     }
 
+    [Authorize("ProductStructureManatement.ProductTemplateTree.Edit")]
     public async Task<List<ProductTemplateTreeDto>> ReOrderAsync(Guid sourceId, Guid targetId, int position)
     {
         #region 1.查出同一层级的所有节点
@@ -750,6 +755,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         }
     }
 
+    [Authorize("ProductStructureManatement.ProductTemplateTree.CopyNode")]
     [HdAuditLog("模型结构树", "取消引用")]
     public async Task CancelQuoteAsync(Guid nodeId)
     {
@@ -773,6 +779,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         await _productTemplateTreeRepository.UpdateManyAsync(nodes, true);
     }
 
+    [Authorize("ProductStructureManatement.ProductTemplateTree.Edit")]
     public async Task<List<ProductTemplateTreeDto>> SyncFromTemplateAsync(Guid topTreeId, Guid sourceTopTreeId)
     {
         var result = await _productTemplateTreeManager.SyncFromTemplateAsync(topTreeId, sourceTopTreeId);

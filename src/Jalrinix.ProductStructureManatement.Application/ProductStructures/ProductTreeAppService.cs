@@ -121,9 +121,10 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
 
             currentTree?.Sort();
             var result = MapToGetOutputDto(currentTree);
-            // The seed list holds the requested DataId, so a model that links back to itself at
-            // the root is not expanded again.
-            await GetBindModelTreeAssync(input.ProductType, result, input.ContaineExtraChildTree, input.IsEnabled, input.BusinessType, new List<Guid> { input.DataId });
+            // Linked model trees are expanded only when asked for. The seed list holds the requested
+            // DataId, so a model that links back to itself at the root is not expanded again.
+            if (input.ContaineExtraChildTree)
+                await GetBindModelTreeAssync(input.ProductType, result, input.ContaineExtraChildTree, input.IsEnabled, input.BusinessType, new List<Guid> { input.DataId });
 
             return result;
         }
@@ -135,27 +136,27 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
                 foreach (var childNode in currentTreeDto.Children)
                 {
                     // Descend into a linked model's tree only when the child's DeviceModelId
-                    // differs from this node's and is not already in deviceModelIds.
-                    // deviceModelIds is never extended during this walk, so the only guard against
-                    // revisiting a model is this list as seeded by the caller.
+                    // differs from this node's and is not already in deviceModelIds, the models on
+                    // the path from the requested tree down to this node.
                     if (childNode.DeviceModelId != null && childNode.DeviceModelId != currentTreeDto.DeviceModelId && !deviceModelIds.Contains(childNode.DeviceModelId.Value))
                     {
-                        // This is the public entry point, so each nested model tree is fetched
-                        // with a fresh seed list containing only its own DataId. A device model
-                        // that is missing is auto-created only when productType is Device.
+                        // The nested model tree is fetched without expanding its own links; the walk
+                        // below expands them. A device model that is missing is auto-created only
+                        // when productType is Device.
                         var childObjectTree = await GetTreeAsync(new GetTreeDto
                         {
                             ProductType = productType,
                             DataId = childNode.DeviceModelId.Value,
-                            ContaineExtraChildTree = containeExtraChildTree,
+                            ContaineExtraChildTree = false,
                             IsEnabled = isEnabled,
                             BusinessType = businessType
                         });
 
                         childNode.ChildObjectTree = childObjectTree;
                         // After the nested tree is attached as ChildObjectTree, it is walked with
-                        // the same settings so that model links inside it are expanded too.
-                        await GetBindModelTreeAssync(productType, childObjectTree, containeExtraChildTree, isEnabled, businessType, deviceModelIds);
+                        // the same settings and this model added to the path, so that model links
+                        // inside it are expanded too and a model linking back to one above it ends.
+                        await GetBindModelTreeAssync(productType, childObjectTree, containeExtraChildTree, isEnabled, businessType, new List<Guid>(deviceModelIds) { childNode.DeviceModelId.Value });
                     }
                     // Plain children are walked whether or not this node carried a linked model,
                     // so links at any depth are found.
@@ -254,9 +255,9 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
                     if (childNode.DeviceId != null && childNode.DeviceId != currentTreeDto.DeviceId && !deviceIds.Contains(childNode.DeviceId.Value))
                     {
                         deviceIds.Add(childNode.DeviceId.Value);
-                        // This nested call starts its own deviceIds list, seeded with only the
-                        // child device. The outer list still blocks repeats at this level.
-                        var childObjectTree = await GetTreeByProductTypeAsync(productType, childNode.DeviceId.Value, containeExtraChildTree, isEnabled);
+                        // The nested call fetches the device's tree without expanding it, since it
+                        // would start its own deviceIds list; the walk below expands it with this one.
+                        var childObjectTree = await GetTreeByProductTypeAsync(productType, childNode.DeviceId.Value, false, isEnabled);
                         childNode.ChildObjectTree = childObjectTree;
                         // A tree for a device with no product and a ProductType other than Device
                         // comes back null. It stays as ChildObjectTree, and the walk below skips it.
@@ -623,7 +624,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
         /// </summary>
         /// <param name="productSparePartId"></param>
         /// <returns></returns>
-        [Authorize("ProductStructureManatement.ProductTree.OptionalModel.Delete")]
+        [Authorize("ProductStructureManatement.ProductTree.SparePart.Delete")]
         public async Task RemoveProductSparePartAsync(Guid productSparePartId)
         {
             await _productTreeRepository.DeleteProductSparePartAsync(productSparePartId);
@@ -804,9 +805,11 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
                 return;
             foreach (var item in currentTreeDeviceIds)
             {
-                // A bound device is listed even when it has no Level 1 tree of its own yet; then
-                // nothing below it is followed. No visited check exists here, so each occurrence
-                // of a device is added again.
+                // A device already listed is skipped, so two trees that bind each other end. A bound
+                // device is listed even when it has no Level 1 tree of its own yet; then nothing
+                // below it is followed.
+                if (deviceIds.Contains(item))
+                    continue;
                 var firstTree = await _productTreeRepository.FindAsync(x => x.DeviceId == item && x.Level == 1);
                 deviceIds.Add(item);
                 if (firstTree == null)

@@ -73,6 +73,7 @@ public class ProductsAppService :
     [UnitOfWork]
     public override async Task<ProductsDto> CreateAsync(ProductCreateDto input)
     {
+        await CheckPolicyAsync(CreatePolicyName);
         //查询系统节点的id
         ProductTreeNodeLevel? nodeLevel = await _productTreeNodeLevelRepository.FindByNameAsync("系统");
 
@@ -159,6 +160,7 @@ public class ProductsAppService :
     [UnitOfWork]
     public virtual async Task DeriveInstanceAsync(DeriveProductDto input)
     {
+        await CheckPolicyAsync(CreatePolicyName);
 
         //查询模板
         var productTemplate = await _productRepository.GetAsync(input.ProductId);
@@ -193,7 +195,7 @@ public class ProductsAppService :
     {
         // Returns the first product matching the data id and type; more than one match for a pair
         // is not rejected here.
-        var product = await _productRepository.FindAsync(x => x.DataId == id && x.DataType == productType);
+        var product = await _productRepository.FirstOrDefaultAsync(x => x.DataId == id && x.DataType == productType);
         return await MapToGetOutputDtoAsync(product);
     }
 }
