@@ -179,7 +179,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
         if (input.ContaineExtraChildTree)
         {
-            await GetBindModelTreeAssync(
+            await GetBindModelTreeAsync(
                 input.ProductType,
                 result,
                 input.ContaineExtraChildTree,
@@ -191,7 +191,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         return result;
     }
 
-    private async Task GetBindModelTreeAssync(
+    private async Task GetBindModelTreeAsync(
         ProductType productType,
         ProductTemplateTreeDto currentTreeDto,
         bool containeExtraChildTree = true,
@@ -217,7 +217,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
                     childNode.ChildObjectTree = childTree;
 
-                    await GetBindModelTreeAssync(
+                    await GetBindModelTreeAsync(
                         productType,
                         childTree,
                         containeExtraChildTree,
@@ -228,7 +228,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
                 if (!childNode.Children.IsNullOrEmpty())
                 {
-                    await GetBindModelTreeAssync(
+                    await GetBindModelTreeAsync(
                         productType,
                         childNode,
                         containeExtraChildTree,
@@ -288,7 +288,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         List<Guid> deviceModelIds = new List<Guid>() { dataId };
         if (containeExtraChildTree)
         {
-            await GetChildDeviceTree(
+            await GetChildDeviceModelTree(
                 productType,
                 result,
                 deviceModelIds,
@@ -321,7 +321,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         }
     }
 
-    private async Task GetChildDeviceTree(
+    private async Task GetChildDeviceModelTree(
         ProductType productType,
         ProductTemplateTreeDto currentTreeDto,
         List<Guid> deviceModelIds,
@@ -343,7 +343,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
                     childNode.ChildObjectTree = childTree;
 
-                    await GetChildDeviceTree(
+                    await GetChildDeviceModelTree(
                         productType,
                         childTree,
                         new List<Guid>(deviceModelIds) { childNode.DeviceModelId.Value },
@@ -353,7 +353,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
                 if (!childNode.Children.IsNullOrEmpty())
                 {
-                    await GetChildDeviceTree(
+                    await GetChildDeviceModelTree(
                         productType,
                         childNode,
                         deviceModelIds,
@@ -407,7 +407,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         }
 
         List<ProductTemplateTree> treeNodes = new List<ProductTemplateTree>();
-        await GetDisEnabledParentsAsync(treeNode, treeNodes);
+        await GetDisabledParentsAsync(treeNode, treeNodes);
         foreach (var node in treeNodes)
         {
             node.SetIsEnabled(true);
@@ -439,7 +439,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         await _productTemplateTreeRepository.UpdateManyAsync(treeNodes, true);
     }
 
-    private async Task GetDisEnabledParentsAsync(ProductTemplateTree treeNode, List<ProductTemplateTree> treeNodes)
+    private async Task GetDisabledParentsAsync(ProductTemplateTree treeNode, List<ProductTemplateTree> treeNodes)
     {
         if (treeNode.ParentId == null)
         {
@@ -453,7 +453,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
         treeNodes.Add(treeNode);
         var parent = await _productTemplateTreeRepository.FindAsync(treeNode.ParentId.Value);
-        await GetDisEnabledParentsAsync(parent, treeNodes);
+        await GetDisabledParentsAsync(parent, treeNodes);
     }
 
     [Authorize("ProductStructureManatement.ProductTemplateTree.Edit")]

@@ -124,12 +124,12 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
             // Linked model trees are expanded only when asked for. The seed list holds the requested
             // DataId, so a model that links back to itself at the root is not expanded again.
             if (input.ContaineExtraChildTree)
-                await GetBindModelTreeAssync(input.ProductType, result, input.ContaineExtraChildTree, input.IsEnabled, input.BusinessType, new List<Guid> { input.DataId });
+                await GetBindModelTreeAsync(input.ProductType, result, input.ContaineExtraChildTree, input.IsEnabled, input.BusinessType, new List<Guid> { input.DataId });
 
             return result;
         }
 
-        private async Task GetBindModelTreeAssync(ProductType productType, ProductTreeDto currentTreeDto, bool containeExtraChildTree = true, bool isEnabled = false, string businessType = null, List<Guid> deviceModelIds = null)
+        private async Task GetBindModelTreeAsync(ProductType productType, ProductTreeDto currentTreeDto, bool containeExtraChildTree = true, bool isEnabled = false, string businessType = null, List<Guid> deviceModelIds = null)
         {
             if (currentTreeDto != null && !currentTreeDto.Children.IsNullOrEmpty())
             {
@@ -156,13 +156,13 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
                         // After the nested tree is attached as ChildObjectTree, it is walked with
                         // the same settings and this model added to the path, so that model links
                         // inside it are expanded too and a model linking back to one above it ends.
-                        await GetBindModelTreeAssync(productType, childObjectTree, containeExtraChildTree, isEnabled, businessType, new List<Guid>(deviceModelIds) { childNode.DeviceModelId.Value });
+                        await GetBindModelTreeAsync(productType, childObjectTree, containeExtraChildTree, isEnabled, businessType, new List<Guid>(deviceModelIds) { childNode.DeviceModelId.Value });
                     }
                     // Plain children are walked whether or not this node carried a linked model,
                     // so links at any depth are found.
                     if (!childNode.Children.IsNullOrEmpty())
                     {
-                        await GetBindModelTreeAssync(productType, childNode, containeExtraChildTree, isEnabled, businessType, deviceModelIds);
+                        await GetBindModelTreeAsync(productType, childNode, containeExtraChildTree, isEnabled, businessType, deviceModelIds);
                     }
                 }
             }
@@ -434,7 +434,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
             // Enabling walks upward from the node and collects each disabled ancestor until it
             // reaches an enabled node or the root. Only that chain is switched on; descendants
             // keep their state.
-            await GetDisEnabledParentsAsync(treeNode, treeNodes);
+            await GetDisabledParentsAsync(treeNode, treeNodes);
             foreach (var node in treeNodes)
             {
                 node.SetIsEnabled(true);
@@ -472,7 +472,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
             await _productTreeRepository.UpdateManyAsync(treeNodes);
         }
 
-        private async Task GetDisEnabledParentsAsync(ProductTree treeNode, List<ProductTree> treeNodes)
+        private async Task GetDisabledParentsAsync(ProductTree treeNode, List<ProductTree> treeNodes)
         {
             // The root is never collected, since ParentId is null there. The walk also stops at
             // the first enabled node, so an enabled target collects nothing.
@@ -480,7 +480,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
                 return;
             treeNodes.Add(treeNode);
             var parentNode = await _productTreeRepository.FindAsync(treeNode.ParentId.Value);
-            await GetDisEnabledParentsAsync(parentNode, treeNodes);
+            await GetDisabledParentsAsync(parentNode, treeNodes);
         }
 
         /// <summary>
