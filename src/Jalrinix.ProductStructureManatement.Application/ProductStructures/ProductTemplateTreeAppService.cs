@@ -549,12 +549,12 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
         for (int i = 0; i < input.DeviceModels.Count; i++)
         {
-            var id = input.DeviceModels[i];
+            var deviceModel = input.DeviceModels[i];
             var child = new ProductTemplateTree(
                 GuidGenerator.Create(),
-                id.Name,
+                deviceModel.Name,
                 tree.SystemType,
-                id.Name,
+                deviceModel.Name,
                 tree.PositionNumber,
                 tree.Id,
                 i + 1,
@@ -564,7 +564,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
                 tree.FailureRate,
                 CurrentTenant.Id);
             child.SetNodeLevel(tree.NodeLevel, tree.NodeLevelId);
-            child.SetDeviceModel(id.Id, id.Name);
+            child.SetDeviceModel(deviceModel.Id, deviceModel.Name);
 
             nodes.Add(child);
         }
@@ -723,9 +723,9 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
     [HdAuditLog("模型结构树", "引用")]
     public async Task CopyByNodeAsync(Guid nodeId)
     {
-        var _failureModeAppService = LazyServiceProvider.LazyGetRequiredService<IFailureModeAppService>();
-        var _deviceModelAppService = LazyServiceProvider.LazyGetRequiredService<IDeviceModelAppService>();
-        var _sopAppService = LazyServiceProvider.LazyGetRequiredService<ISopAppService>();
+        var failureModeAppService = LazyServiceProvider.LazyGetRequiredService<IFailureModeAppService>();
+        var deviceModelAppService = LazyServiceProvider.LazyGetRequiredService<IDeviceModelAppService>();
+        var sopAppService = LazyServiceProvider.LazyGetRequiredService<ISopAppService>();
 
         var sourceNode = await _productTemplateTreeRepository.GetAsync(nodeId);
         if (sourceNode.Level == 1)
@@ -735,7 +735,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
         var firstCode = sourceNode.Code.Split(".").First();
         var topLevelTreeNode = await _productTemplateTreeRepository.GetAsync(x => x.Code == firstCode);
-        var deviceModel = await _deviceModelAppService.GetAsync(topLevelTreeNode.DeviceModelId!.Value);
+        var deviceModel = await deviceModelAppService.GetAsync(topLevelTreeNode.DeviceModelId!.Value);
 
         if (deviceModel.DeviceModelCode.IsNullOrWhiteSpace())
         {
@@ -750,8 +750,8 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
         foreach (var newNode in newNodes)
         {
             var source = sourceNodes.FirstOrDefault(x => x.Id == newNode.QuoteFromTemplateId.Value);
-            await _sopAppService.QuoteByTemplateTreeAsync(source.Id, newNode.Id, 0);
-            await _failureModeAppService.QuoteByTemplateTreeAsync(source.Id, newNode.Id, 0, deviceModel.DeviceModelCode);
+            await sopAppService.QuoteByTemplateTreeAsync(source.Id, newNode.Id, 0);
+            await failureModeAppService.QuoteByTemplateTreeAsync(source.Id, newNode.Id, 0, deviceModel.DeviceModelCode);
         }
     }
 
@@ -759,8 +759,8 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
     [HdAuditLog("模型结构树", "取消引用")]
     public async Task CancelQuoteAsync(Guid nodeId)
     {
-        var _failureModeAppService = LazyServiceProvider.LazyGetRequiredService<IFailureModeAppService>();
-        var _sopAppService = LazyServiceProvider.LazyGetRequiredService<ISopAppService>();
+        var failureModeAppService = LazyServiceProvider.LazyGetRequiredService<IFailureModeAppService>();
+        var sopAppService = LazyServiceProvider.LazyGetRequiredService<ISopAppService>();
 
         var sourceNode = await _productTemplateTreeRepository.GetAsync(nodeId);
 
@@ -772,8 +772,8 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
             node.SetQuoteFromTemplateId(null, null);
             var entityType = _entityTypeHelper.GetEntityTypeDto(EntityType.ProductTemplateTree, node.Id);
 
-            await _sopAppService.CancelQuoteAsync(entityType.EntityId, entityType.EntityTypeName);
-            await _failureModeAppService.CancelQuoteAsync(entityType.EntityId, entityType.EntityTypeName);
+            await sopAppService.CancelQuoteAsync(entityType.EntityId, entityType.EntityTypeName);
+            await failureModeAppService.CancelQuoteAsync(entityType.EntityId, entityType.EntityTypeName);
         }
 
         await _productTemplateTreeRepository.UpdateManyAsync(nodes, true);

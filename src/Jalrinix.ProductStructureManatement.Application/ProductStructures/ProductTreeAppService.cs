@@ -224,17 +224,17 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
         {
             if (!tree.Children.IsNullOrEmpty())
             {
-                var noEnableNodes = new List<ProductTreeDto>();
+                var disabledNodes = new List<ProductTreeDto>();
                 foreach (var item in tree.Children)
                 {
                     if (!item.IsEnabled)
-                        noEnableNodes.Add(item);
+                        disabledNodes.Add(item);
                 }
 
                 // Removal is collected first and then applied, because the list cannot change
                 // while it is being enumerated. Only surviving children are recursed into, so a
                 // disabled node drops its whole subtree.
-                tree.Children.RemoveAll(noEnableNodes);
+                tree.Children.RemoveAll(disabledNodes);
                 foreach (var item in tree.Children)
                 {
                     RemoveDisableNodes(item);
@@ -516,13 +516,13 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
             // somewhere else too".
             if (!treesWithDevice.IsNullOrEmpty() && !treesWithDevice.Contains(tree) || treesWithDevice.Count > 1)
             {
-                var nodeTreeOne = treesWithDevice.First(x => x.Id != tree.Id);
+                var boundNode = treesWithDevice.First(x => x.Id != tree.Id);
                 // The first segment of a node's dotted Code is the Code of its root, which is used
                 // to name the device that owns the conflicting node.
-                var firstTreeCode = nodeTreeOne.Code.Split(".")[0];
+                var firstTreeCode = boundNode.Code.Split(".")[0];
                 var productTree = await _productTreeRepository.GetAsync(x => x.Code == firstTreeCode);
 
-                throw new UserFriendlyException($"设备已经被设备({productTree.DeviceName})的节点({nodeTreeOne.NodeName})绑定");
+                throw new UserFriendlyException($"设备已经被设备({productTree.DeviceName})的节点({boundNode.NodeName})绑定");
             }
             // A node tied to a device model accepts only devices created from that model instance.
             if (tree.DeviceModelId != null)
@@ -637,7 +637,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
         /// <returns></returns>
         public async Task<ListResultDto<ProductSparePartDto>> GetProductSparePartsAsync(GetProductSparePartsDto input)
         {
-            var _inventoryService = LazyServiceProvider.LazyGetRequiredService<Jalrinix.SparePart.Store.IInventoryAppService>();
+            var inventoryService = LazyServiceProvider.LazyGetRequiredService<Jalrinix.SparePart.Store.IInventoryAppService>();
             var productSparePartList = new List<ProductSparePartDto>();
             var spareParts = new List<ProductSparePart>();
             // The device's root node has Level 1 and carries its DeviceId. Without one, the result
@@ -678,7 +678,7 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
             {
                 // Name, code and quantity come live from inventory, not from the values stored on
                 // the part record. Num is the current stock.
-                var inventory =await _inventoryService.GetProductWithSkuAsync(item.SparePartId);
+                var inventory =await inventoryService.GetProductWithSkuAsync(item.SparePartId);
                 var treeNode = await _productTreeRepository.FindAsync(item.ProductTreeId);
                 productSparePartList.Add(new ProductSparePartDto
                 {
@@ -708,8 +708,8 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
         /// <returns></returns>
         public async Task<ListResultDto<Jalrinix.SparePart.Products.ProductDto>> GetListBindableSparePartByDeviceIdAsync(Guid deviceId)
         {
-            var _SparePartService = LazyServiceProvider.LazyGetRequiredService<Jalrinix.SparePart.Products.IProductAppService>();
-            var _template = LazyServiceProvider.LazyGetRequiredService<IProductTemplateTreeAppService>();
+            var sparePartService = LazyServiceProvider.LazyGetRequiredService<Jalrinix.SparePart.Products.IProductAppService>();
+            var templateAppService = LazyServiceProvider.LazyGetRequiredService<IProductTemplateTreeAppService>();
             var device = await LazyServiceProvider.LazyGetRequiredService<Jalrinix.EquipmentManagement.Devices.IDeviceAppService>().GetAsync(deviceId);
 
             List<Jalrinix.SparePart.Products.ProductDto> productList = new List<Jalrinix.SparePart.Products.ProductDto>();
@@ -718,10 +718,10 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
                 // Bindable parts are those in the catalogue that match the template spare parts of
                 // the device's model. They are matched field by field, and each template entry may
                 // yield several products. Devices without a model get an empty list.
-                var sparePartsResult = await _template.GetProductTemplateSparePartsAsync(new GetProductTemplateSparePartsDto { DeviceModelId = device.FromModelInstanceId.Value });
+                var sparePartsResult = await templateAppService.GetProductTemplateSparePartsAsync(new GetProductTemplateSparePartsDto { DeviceModelId = device.FromModelInstanceId.Value });
                 foreach (var item in sparePartsResult.Items)
                 {
-                    var productResult = await _SparePartService.GetListProductsAsync(new Jalrinix.SparePart.Products.GetListProductDto
+                    var productResult = await sparePartService.GetListProductsAsync(new Jalrinix.SparePart.Products.GetListProductDto
                     {
                         Name = item.Name,
                         Code = item.Code,
@@ -745,8 +745,8 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
         /// <returns></returns>
         public async Task<ListResultDto<Jalrinix.SparePart.Products.ProductDto>> GetListBindableSparePartAsync(Guid productTreeId)
         {
-            var _SparePartService = LazyServiceProvider.LazyGetRequiredService<Jalrinix.SparePart.Products.IProductAppService>();
-            var _templateRepository = LazyServiceProvider.LazyGetRequiredService<IProductTemplateTreeRepository>();
+            var sparePartService = LazyServiceProvider.LazyGetRequiredService<Jalrinix.SparePart.Products.IProductAppService>();
+            var templateRepository = LazyServiceProvider.LazyGetRequiredService<IProductTemplateTreeRepository>();
             var productTree = await _productTreeRepository.GetAsync(productTreeId);
 
             List<Jalrinix.SparePart.Products.ProductDto> productList = new List<Jalrinix.SparePart.Products.ProductDto>();
@@ -755,13 +755,13 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
             // list.
             if (productTree.FromTemplateId != null)
             {
-                var templateTree = await _templateRepository.GetAsync(productTree.FromTemplateId.Value);
-                await _templateRepository.EnsureCollectionLoadedAsync(templateTree, x => x.SpareParts);
+                var templateTree = await templateRepository.GetAsync(productTree.FromTemplateId.Value);
+                await templateRepository.EnsureCollectionLoadedAsync(templateTree, x => x.SpareParts);
 
                 var templateSpareParts = templateTree.SpareParts.ToList();
                 foreach (var item in templateSpareParts)
                 {
-                    var productResult = await _SparePartService.GetListProductsAsync(new Jalrinix.SparePart.Products.GetListProductDto
+                    var productResult = await sparePartService.GetListProductsAsync(new Jalrinix.SparePart.Products.GetListProductDto
                     {
                         Name = item.Name,
                         Code = item.Code,

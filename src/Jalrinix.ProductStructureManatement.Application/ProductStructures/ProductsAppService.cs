@@ -58,14 +58,14 @@ public class ProductsAppService :
         // The count and the page take the same filters, so the total matches the filtered set
         // rather than the whole table.
         var totalCount = await _productRepository.GetCountAsync(input.DataType, input.Filter,input.FromTemplateId);
-        var people = await _productRepository.GetListAsync(
+        var products = await _productRepository.GetListAsync(
             input.DataType, input.Filter, input.FromTemplateId,
             input.SkipCount,
             input.MaxResultCount);
 
         return new PagedResultDto<ProductsDto>(
             totalCount,
-            people.Select(x => ObjectMapper.Map<Product, ProductsDto>(x)).ToList()
+            products.Select(x => ObjectMapper.Map<Product, ProductsDto>(x)).ToList()
         );
     }
 
@@ -142,14 +142,14 @@ public class ProductsAppService :
 
 
         //写入产品表
-        Product _ = new Product(productId, input.ProductName, treeId,input.DataType,input.DataId,CurrentTenant.Id);
+        Product product = new Product(productId, input.ProductName, treeId,input.DataType,input.DataId,CurrentTenant.Id);
         // Runs in the same unit of work as the tree node creation, so a failed insert leaves no
         // orphaned root node.
-        _ = await _productRepository.InsertAsync(_);
+        product = await _productRepository.InsertAsync(product);
 
         //返回
 
-        return ObjectMapper.Map<Product, ProductsDto>(_);
+        return ObjectMapper.Map<Product, ProductsDto>(product);
     }
 
     /// <summary>
