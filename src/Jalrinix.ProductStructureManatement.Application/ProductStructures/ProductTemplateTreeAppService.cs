@@ -171,7 +171,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
             return null;
         }
 
-        var node = await _productTemplateTreeRepository.GetTreeAsync(product.TreeId, input.IsEnabled == true ? true : null, input.BusinessType);
+        var node = await _productTemplateTreeRepository.GetTreeAsync(product.TreeId, input.IsEnabled ? true : null, input.BusinessType);
 
         node?.Sort();
         
@@ -477,7 +477,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
 
         nodes.RemoveAll(x => x.Id == sourceId);
 
-        if (position != 0)
+        if (position != (int)DropPosition.Inside)
         {
             if (position == (int)DropPosition.After)
             {
@@ -485,7 +485,7 @@ public class ProductTemplateTreeAppService : CrudAppService<ProductTemplateTree,
             }
             else
             {
-                nodes.Insert(nodes.IndexOf(targetTreeNode) + 0, sourceTreeNode);
+                nodes.Insert(nodes.IndexOf(targetTreeNode), sourceTreeNode);
             }
         }
 

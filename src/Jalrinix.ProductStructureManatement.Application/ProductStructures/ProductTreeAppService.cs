@@ -74,8 +74,8 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
         {
             // Deletion is refused while any descendant exists, so subtrees have to be removed
             // bottom-up.
-            var childrens = await _productTreeRepository.GetChildrenAsync(id, true);
-            if (childrens.Any())
+            var children = await _productTreeRepository.GetChildrenAsync(id, true);
+            if (children.Any())
             {
                 throw new UserFriendlyException("请先删除子节点");
             }
@@ -649,10 +649,9 @@ namespace Jalrinix.ProductStructureManatement.ProductStructures
             spareParts.AddRange(firstTree.SpareParts);
 
             // By default, parts from the root and from every descendant are gathered.
-            var childrens = await _productTreeRepository.GetChildrenAsync(firstTree.Id, true, true);
-            foreach (var children in childrens)
+            var children = await _productTreeRepository.GetChildrenAsync(firstTree.Id, true, true);
+            foreach (var tree in children)
             {
-                var tree = children;
                 await _productTreeRepository.EnsureCollectionLoadedAsync(tree, x => x.SpareParts);
                 spareParts.AddRange(tree.SpareParts);
             }
